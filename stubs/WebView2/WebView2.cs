@@ -18,7 +18,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class WebView2RuntimeNotFoundException : Exception
     {
-        public WebView2RuntimeNotFoundException(string message) : base(message) { }
+        internal WebView2RuntimeNotFoundException(string message) : base(message) { }
     }
 
     public class CoreWebView2Environment
@@ -165,7 +165,7 @@ namespace Microsoft.Web.WebView2.Core
         public bool Handled { get; set; }
     }
 
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
+    public enum CoreWebView2PermissionState { Default, Deny = 2 }
 
     public class CoreWebView2PermissionRequestedEventArgs : EventArgs
     {
