@@ -134,11 +134,11 @@ namespace SpotyclipDesktop
             home.Click += delegate { NavigateHome(); };
             // Before setup succeeds, the button retries startup instead of reloading.
             reload.Click += delegate { if (initialized) { view.Reload(); } else { StartBrowser(); } };
-            ToolStripButton paste = new ToolStripButton("Abrir no navegador");
+            ToolStripButton openInBrowser = new ToolStripButton("Abrir no navegador");
             // Hands the current page to the system browser only when it is internal, and falls
             // back to home otherwise.
-            paste.Click += delegate { OpenExternal(view.Source != null && NavigationPolicy.IsInternal(view.Source.ToString()) ? view.Source.ToString() : NavigationPolicy.Home); };
-            tools.Items.AddRange(new ToolStripItem[] { back, home, reload, new ToolStripSeparator(), paste, status });
+            openInBrowser.Click += delegate { OpenExternal(view.Source != null && NavigationPolicy.IsInternal(view.Source.ToString()) ? view.Source.ToString() : NavigationPolicy.Home); };
+            tools.Items.AddRange(new ToolStripItem[] { back, home, reload, new ToolStripSeparator(), openInBrowser, status });
 
             view.Dock = DockStyle.Fill;
             view.DefaultBackgroundColor = BackColor;
